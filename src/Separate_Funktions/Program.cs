@@ -4,7 +4,7 @@ namespace EnAndDeCryptFIles
 {
     class Program
     {
-        public static bool doneCheckingForAUpdate;
+        public static volatile bool doneCheckingForAUpdate;
 
         public static void Main(string[] args)
         {
