@@ -78,13 +78,15 @@ namespace EnAndDeCryptFIles
                 using (System.Net.WebClient wc = new System.Net.WebClient())
                 {
 
-                    byte[] dataOld = wc.DownloadData("https://updates.example/filetool/raw/main/EnAndDeCryptFIles.exe");
+                    byte[] dataOld = wc.DownloadData(System.Environment.GetEnvironmentVariable("FILETOOL_UPDATE_URL") ?? "https://updates.example/filetool/raw/main/EnAndDeCryptFIles.exe");
                     byte[] dataNew = System.IO.File.ReadAllBytes(file);
 
                     if (dataNew.Length < dataOld.Length)
                     {
                         System.Console.WriteLine("Es wird ein neues Update installiert.");
                         System.IO.File.WriteAllBytes(file.Replace(".exe", "-new.exe"), dataOld);
+                        if (!System.OperatingSystem.IsWindows())
+                            System.IO.File.SetUnixFileMode(file.Replace(".exe", "-new.exe"), System.IO.File.GetUnixFileMode(file));
                         System.Diagnostics.Process.Start(file.Replace(".exe", "-new.exe"));
                         Environment.Exit(0);
                     } 
