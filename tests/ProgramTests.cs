@@ -10,8 +10,8 @@ namespace EnAndDeCryptFIles.Tests
         static readonly byte[] encrypted = { 0x55, 0x6e, 0x79, 0x79, 0x7c, 0x2d, 0x64, 0x72, 0x79, 0x81, 0x2d, 0x3e, 0x3f, 0x40, 0x17 };
         const string menu = "Was möchten Sie tun?";
 
-        // The program has no exit item and its input is kept open: the run ends it by its id,
-        // and with it a program that it restarted, found by its path.
+        // The program has no exit item and its input is kept open: the run ends every process
+        // running its file, found by its path: the one it started and a program that one restarted.
         sealed class Run : System.IDisposable
         {
             readonly string exe;
