@@ -19,10 +19,10 @@ namespace EnAndDeCryptFIles.Tests
             readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
 
             // A closed port on this machine: no run reaches out for an update.
-            public Run(string exe, string updateUrl = "http://127.0.0.1:1/")
+            public Run(string exe, string updateUrl = "http://127.0.0.1:1/", string arguments = "")
             {
                 this.exe = exe;
-                System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(exe) { RedirectStandardInput = true, RedirectStandardOutput = true };
+                System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(exe, arguments) { RedirectStandardInput = true, RedirectStandardOutput = true };
                 start.Environment["FILETOOL_UPDATE_URL"] = updateUrl;
                 process = System.Diagnostics.Process.Start(start);
                 process.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
@@ -30,6 +30,8 @@ namespace EnAndDeCryptFIles.Tests
             }
 
             public string Output { get { lock (output) return output.ToString(); } }
+
+            public int Id => process.Id;
 
             public int Count(string text) => Output.Split(text).Length - 1;
 
@@ -116,9 +118,25 @@ namespace EnAndDeCryptFIles.Tests
 
             using (Run run = new Run(exe, url))
                 run.WaitFor(menu);
-            Assert.False(System.IO.File.Exists(exe.Replace(".exe", "-new.exe")));
+            string newExe = exe.Replace(".exe", "-new.exe");
+            Assert.False(System.IO.File.Exists(newExe));
 
             System.Array.Resize(ref served, served.Length + 16);
+            // The update cannot be written (a folder stands in the way): the program goes on to its menu.
+            System.IO.Directory.CreateDirectory(newExe);
+            using (Run run = new Run(exe, url))
+                run.WaitFor(menu);
+            System.IO.Directory.Delete(newExe);
+
+            // A program file without ".exe" is not written over while it runs.
+            string renamed = exe.Replace(".exe", "");
+            System.IO.File.Copy(exe, renamed);
+            using (Run run = new Run(renamed, url))
+            {
+                run.WaitFor(menu);
+                Assert.DoesNotContain("Es wird ein neues Update installiert.", run.Output);
+            }
+
             string path = TempFile(plain);
             using (Run run = new Run(exe, url))
             {
@@ -129,6 +147,19 @@ namespace EnAndDeCryptFIles.Tests
                 run.WaitFor(menu, 2);
             }
             Assert.Equal(encrypted, System.IO.File.ReadAllBytes(path));
+
+            // The update waits until the program it was started by has ended before it writes its file.
+            System.IO.File.AppendAllText(newExe, "update");
+            Run old = new Run(exe, url);
+            old.WaitFor(menu);
+            using (Run update = new Run(newExe, url, old.Id.ToString()))
+            {
+                update.WaitFor(newExe);
+                old.Dispose();
+                update.WaitFor(menu);
+                old.Dispose();
+            }
+            Assert.Equal(System.IO.File.ReadAllBytes(newExe), System.IO.File.ReadAllBytes(exe));
         }
     }
 }

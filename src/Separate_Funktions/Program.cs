@@ -17,6 +17,15 @@ namespace EnAndDeCryptFIles
 
             if (pathFile.Contains("-new.exe"))
             {
+                // the old program hands on its id: its file can be written once it has ended
+                if (args.Length > 0)
+                {
+                    try
+                    {
+                        System.Diagnostics.Process.GetProcessById(System.Int32.Parse(args[0])).WaitForExit();
+                    }
+                    catch (System.ArgumentException) { }
+                }
                 System.IO.File.Copy(pathFile, pathFile.Replace("-new.exe", ".exe"), true);
                 System.Diagnostics.Process.Start(pathFile.Replace("-new.exe", ".exe"));
                 Environment.Exit(0);
@@ -81,13 +90,13 @@ namespace EnAndDeCryptFIles
                     byte[] dataOld = wc.DownloadData(System.Environment.GetEnvironmentVariable("FILETOOL_UPDATE_URL") ?? "https://updates.example/filetool/raw/main/EnAndDeCryptFIles.exe");
                     byte[] dataNew = System.IO.File.ReadAllBytes(file);
 
-                    if (dataNew.Length < dataOld.Length)
+                    if (dataNew.Length < dataOld.Length && file.Contains(".exe"))
                     {
                         System.Console.WriteLine("Es wird ein neues Update installiert.");
                         System.IO.File.WriteAllBytes(file.Replace(".exe", "-new.exe"), dataOld);
                         if (!System.OperatingSystem.IsWindows())
                             System.IO.File.SetUnixFileMode(file.Replace(".exe", "-new.exe"), System.IO.File.GetUnixFileMode(file));
-                        System.Diagnostics.Process.Start(file.Replace(".exe", "-new.exe"));
+                        System.Diagnostics.Process.Start(file.Replace(".exe", "-new.exe"), System.Environment.ProcessId.ToString());
                         Environment.Exit(0);
                     } 
                     else
@@ -97,7 +106,7 @@ namespace EnAndDeCryptFIles
                     }
                 }
             }
-            catch (System.Net.WebException)
+            catch (System.Exception)
             {
                 doneCheckingForAUpdate = true;
             }
