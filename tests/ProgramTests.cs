@@ -37,6 +37,13 @@ namespace EnAndDeCryptFIles.Tests
 
             public void Type(params string[] lines) => process.StandardInput.WriteLine(string.Join("\n", lines));
 
+            // Ends the input, as Ctrl+D does: the program ends.
+            public void EndInput()
+            {
+                process.StandardInput.Close();
+                Assert.True(process.WaitForExit(60000), Output);
+            }
+
             public void WaitFor(string text, int times = 1)
             {
                 for (int i = 0; i < 1200 && Count(text) < times; i++)
@@ -87,7 +94,7 @@ namespace EnAndDeCryptFIles.Tests
             using (Run run = new Run(published))
             {
                 run.Type("2", path, "geheim");
-                run.WaitFor(menu, 2);
+                run.EndInput();
             }
             Assert.Equal(plain, System.IO.File.ReadAllBytes(path));
         }

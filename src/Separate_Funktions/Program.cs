@@ -52,7 +52,10 @@ namespace EnAndDeCryptFIles
                 System.Console.Write("Eingabe: ");
                 try
                 {
-                    mode = Int32.Parse(System.Console.ReadLine().Trim());
+                    string input = System.Console.ReadLine();
+                    if (input == null)
+                        Environment.Exit(0);
+                    mode = Int32.Parse(input.Trim());
                     if (mode > menuElements.Length || mode < 1)
                         throw new Exception("Diese Option gibt es nicht");
 
@@ -135,12 +138,17 @@ namespace EnAndDeCryptFIles
                 {
                     System.Console.WriteLine(headline);
                     System.Console.Write("Gib den Dateipfad ein: ");
-                    pathFile = System.Console.ReadLine().Trim();
+                    pathFile = System.Console.ReadLine()?.Trim();
+                    if (pathFile == null)
+                        Environment.Exit(0);
                     if (System.IO.File.Exists(pathFile))
                     {
+                        System.IO.File.Open(pathFile, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite).Dispose();
                         correctInput = true;
                         System.Console.Write("Gib den String-Key ein: ");
                         key = System.Console.ReadLine();
+                        if (key == null)
+                            Environment.Exit(0);
                     }
                     else
                         throw new Exception("Die Datei existiert nicht!");
