@@ -164,7 +164,7 @@ namespace EnAndDeCryptFIles.Tests
                 update.WaitFor(newExe);
                 old.Dispose();
                 update.WaitFor(menu);
-                old.Dispose();
+                old.Dispose();   // now the program the update restarted
             }
             Assert.Equal(System.IO.File.ReadAllBytes(newExe), System.IO.File.ReadAllBytes(exe));
         }

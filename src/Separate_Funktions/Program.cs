@@ -52,10 +52,7 @@ namespace EnAndDeCryptFIles
                 System.Console.Write("Eingabe: ");
                 try
                 {
-                    string input = System.Console.ReadLine();
-                    if (input == null)
-                        Environment.Exit(0);
-                    mode = Int32.Parse(input.Trim());
+                    mode = Int32.Parse(ReadInput().Trim());
                     if (mode > menuElements.Length || mode < 1)
                         throw new Exception("Diese Option gibt es nicht");
 
@@ -116,6 +113,15 @@ namespace EnAndDeCryptFIles
 
         }
 
+        // the end of the input (Ctrl+D) ends the program
+        private static string ReadInput()
+        {
+            string input = System.Console.ReadLine();
+            if (input == null)
+                Environment.Exit(0);
+            return input;
+        }
+
         private static void PrintMenuElements(string[] menuElements)
         {
             for (int i = 0; i < menuElements.Length; i++)
@@ -138,17 +144,13 @@ namespace EnAndDeCryptFIles
                 {
                     System.Console.WriteLine(headline);
                     System.Console.Write("Gib den Dateipfad ein: ");
-                    pathFile = System.Console.ReadLine()?.Trim();
-                    if (pathFile == null)
-                        Environment.Exit(0);
+                    pathFile = ReadInput().Trim();
                     if (System.IO.File.Exists(pathFile))
                     {
                         System.IO.File.Open(pathFile, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite).Dispose();
                         correctInput = true;
                         System.Console.Write("Gib den String-Key ein: ");
-                        key = System.Console.ReadLine();
-                        if (key == null)
-                            Environment.Exit(0);
+                        key = ReadInput();
                     }
                     else
                         throw new Exception("Die Datei existiert nicht!");
