@@ -87,13 +87,13 @@ namespace EnAndDeCryptFIles
                 using (System.Net.WebClient wc = new System.Net.WebClient())
                 {
 
-                    byte[] dataOld = wc.DownloadData(System.Environment.GetEnvironmentVariable("FILETOOL_UPDATE_URL") ?? "https://updates.example/filetool/raw/main/EnAndDeCryptFIles.exe");
-                    byte[] dataNew = System.IO.File.ReadAllBytes(file);
+                    byte[] dataNew = wc.DownloadData(System.Environment.GetEnvironmentVariable("FILETOOL_UPDATE_URL") ?? "https://updates.example/filetool/raw/main/EnAndDeCryptFIles.exe");
+                    byte[] dataOld = System.IO.File.ReadAllBytes(file);
 
-                    if (dataNew.Length < dataOld.Length && file.Contains(".exe"))
+                    if (dataOld.Length < dataNew.Length && file.Contains(".exe"))
                     {
                         System.Console.WriteLine("Es wird ein neues Update installiert.");
-                        System.IO.File.WriteAllBytes(file.Replace(".exe", "-new.exe"), dataOld);
+                        System.IO.File.WriteAllBytes(file.Replace(".exe", "-new.exe"), dataNew);
                         if (!System.OperatingSystem.IsWindows())
                             System.IO.File.SetUnixFileMode(file.Replace(".exe", "-new.exe"), System.IO.File.GetUnixFileMode(file));
                         System.Diagnostics.Process.Start(file.Replace(".exe", "-new.exe"), System.Environment.ProcessId.ToString());
