@@ -201,9 +201,9 @@ namespace EnAndDeCryptFIles
             for (int i = 0; i < password.Length; i++)
             { asciiValues += password[i]; }
 
-            Random seed = new Random(asciiValues);
+            Random random = new Random(asciiValues);
 
-            return System.Convert.ToByte(seed.Next(1, 65));
+            return random.Next(1, 65);
         }
     }
 }
